@@ -1,0 +1,212 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Security.Cryptography;
+
+namespace IframeMidetec.Models
+{
+    public static class MIDETEC
+    {
+        public static string MIDETEC_Decrypt(string QUERY, string key = "", string iv = "")
+        {
+            string result = "";
+
+            //Correção dos códigos reservados da url
+            QUERY = QUERY.Replace(" ", "+");
+            QUERY = QUERY.Replace("%2B", "+");
+            QUERY = QUERY.Replace("%2F", "/");
+
+
+            try
+            {
+                byte[] decrypted = null;
+                byte[] textqa = Convert.FromBase64String(QUERY);
+                string _key = key;
+                string _iv = iv;
+
+                if (string.IsNullOrEmpty(key))
+                {
+                    _key = ConfigurationManager.AppSettings["MIDETEC_Key"];
+                    _iv = ConfigurationManager.AppSettings["MIDETEC_IV"];
+                }
+
+                using (MemoryStream msDecrypt = new MemoryStream())
+                {
+                    using (RijndaelManaged rdDecrypt = new RijndaelManaged())
+                    {
+                        rdDecrypt.KeySize = 256;
+                        rdDecrypt.BlockSize = 128;
+                        rdDecrypt.Key = System.Text.Encoding.UTF8.GetBytes(_key);
+                        rdDecrypt.IV = System.Text.Encoding.UTF8.GetBytes(_iv);
+                        rdDecrypt.Mode = CipherMode.CBC;
+
+                        using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, rdDecrypt.CreateDecryptor(),
+                                                                         CryptoStreamMode.Write))
+                        {
+                            csDecrypt.Write(textqa, 0, textqa.Length);
+                            csDecrypt.Close();
+                        }
+
+                        decrypted = msDecrypt.ToArray();
+                    }
+                }
+
+                result = System.Text.Encoding.UTF8.GetString(decrypted, 0, decrypted.Length);
+
+            }
+            catch (Exception)
+            {
+                result = "falha";
+            }
+
+            return result;
+        }
+
+        public static MidetecData ConvertDecrypt(string queryresolvida)
+        {
+            string[] parametros = queryresolvida.Split('&');
+            MidetecData retorno = new MidetecData();
+
+            try
+            {
+
+                foreach (string dd in parametros)
+                {
+                    string[] ddddd = dd.Split('=');
+
+                    if (ddddd[0] == "UserId")
+                    {
+                        retorno.UserId = ddddd[1];
+                    }
+                    else if (ddddd[0] == "ContactId")
+                    {
+                        retorno.ContactId = ddddd[1];
+                    }
+                    else if (ddddd[0] == "FirstName")
+                    {
+                        retorno.FirstName = ddddd[1];
+                    }
+                    else if (ddddd[0] == "LastName")
+                    {
+                        retorno.LastName = ddddd[1];
+                    }
+                    else if (ddddd[0] == "Role")
+                    {
+                        retorno.Role = ddddd[1];
+                    }
+                    else if (ddddd[0] == "Email")
+                    {
+                        retorno.Email = ddddd[1];
+                    }
+                    else if (ddddd[0] == "Language")
+                    {
+                        retorno.Language = ddddd[1];
+                    }
+                    else if (ddddd[0] == "SessionId")
+                    {
+                        retorno.SessionId = ddddd[1];
+                    }
+                    else if (ddddd[0] == "TouchpointIDs")
+                    {
+                        retorno.TouchpointIDs = ddddd[1];
+                    }
+                    else if (ddddd[0] == "TradeProgram")
+                    {
+                        retorno.TradeProgram = ddddd[1];
+                    }
+                    else if (ddddd[0] == "ReasonType")
+                    {
+                        retorno.ReasonType = ddddd[1];
+                    }
+                    else if (ddddd[0] == "AwardPoints")
+                    {
+                        retorno.AwardPoints = ddddd[1];
+                    }
+                    else if (ddddd[0] == "ReasonDescription")
+                    {
+                        retorno.ReasonDescription = ddddd[1];
+                    }
+                    else if (ddddd[0] == "MailingCity")
+                    {
+                        retorno.MailingCity = ddddd[1];
+                    }
+                    else if (ddddd[0] == "MobilePhone")
+                    {
+                        retorno.MobilePhone = ddddd[1];
+                    }
+                    else if (ddddd[0] == "Origin")
+                    {
+                        retorno.Origin = ddddd[1];
+                    }
+                    else
+                    {
+                        try
+                        {
+                            retorno.CamposFaltantes = retorno.CamposFaltantes + "|" + ddddd[0] + "/" + ddddd[1] + "|";
+                        }
+                        catch (Exception)
+                        {
+                        }
+
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                retorno = new MidetecData();
+            }
+
+
+            return retorno;
+
+        }
+
+        public static MidetecData ConvertDecrypt(Models.DTEDATA.DTEDATA2 data2)
+        {
+            MidetecData retorno = new MidetecData
+            {
+                UserId = data2.User.Id,
+                CamposFaltantes = "",
+                ContactId = data2.User.ContactId,
+                Email = data2.User.Email,
+                FirstName = data2.User.FirstName,
+                Language = data2.User.LanguageLocaleKey,
+                LastName = data2.User.LastName,
+                MailingCity = "",
+                MobilePhone = ""
+            };
+
+
+            try
+            {
+                retorno.MailingCity = data2.User.Contact.Account.BillingAddress.city;
+            }
+            catch (Exception)
+            {
+            }
+
+            return retorno;
+
+        }
+    }
+
+    public class IframeP4pAccept
+    {
+        public string ContractID { get; set; }
+        public string Contact { get; set; }
+        public string Account { get; set; }
+        public string ContractNumber { get; set; }
+        public string RazaoSocial { get; set; }
+        public decimal? PontosPorPacote { get; set; }
+        public decimal? Meta { get; set; }
+        public int? MesesContrato { get; set; }
+        public DateTime? VigenciaInicio { get; set; }
+        public DateTime? VigenciaFim { get; set; }
+        public int? Aceite { get; set; }
+        public string PDF { get; set; }
+        public DateTime? AceiteData { get; set; }
+        public String AceiteContact { get; set; }
+        public int Aprovador { get; set; }
+
+    }
+}
