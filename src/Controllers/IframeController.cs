@@ -10,6 +10,7 @@ namespace IframeMidetec.Controllers
     using System.Web.Security;
     using System.Threading.Tasks;
     using System.Web.Script.Serialization;
+    using DTEDATA = IframeMidetec.Models.DTEDATA;
 
     public class IframeController : BaseController
     {

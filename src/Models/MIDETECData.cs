@@ -209,4 +209,25 @@ namespace IframeMidetec.Models
         public int Aprovador { get; set; }
 
     }
+
+    public class MidetecData
+    {
+        public string UserId { get; set; }
+        public string ContactId { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string Role { get; set; }
+        public string Email { get; set; }
+        public string Language { get; set; }
+        public string SessionId { get; set; }
+        public string TouchpointIDs { get; set; }
+        public string TradeProgram { get; set; }
+        public string ReasonType { get; set; }
+        public string AwardPoints { get; set; }
+        public string ReasonDescription { get; set; }
+        public string MailingCity { get; set; }
+        public string MobilePhone { get; set; }
+        public string Origin { get; set; }
+        public string CamposFaltantes { get; set; }
+    }
 }
