@@ -14,7 +14,7 @@ namespace IframeMidetec.Controllers
         {
             string envio = string.Empty;
 
-            string url_puzzle = "https://orders-qa.example/api/SalesOrderCheck";
+            string url_puzzle = System.Configuration.ConfigurationManager.AppSettings["puzzleUrl"];
 
             var runWebservice = RestService.Call(url_puzzle, "<string>EC1363369</string>", "XML");
 
