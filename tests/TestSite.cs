@@ -1,11 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Reflection;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
-using System.Web.SessionState;
 using IframeMidetec.Models;
 using JarvisStub;
 using Xunit;
@@ -33,6 +33,50 @@ namespace IframeMidetec.Tests
     {
     }
 
+    /// <summary>
+    /// What MVC hands a controller: a request, a response and a working session, with custom
+    /// errors on as the site's Web.config sets them. (A System.Web HttpContext made outside a host
+    /// would switch ConfigurationManager to web configuration under Mono, losing App.config.)
+    /// </summary>
+    public class SiteContext : HttpContextBase
+    {
+        class SiteRequest : HttpRequestBase
+        {
+            readonly Uri url;
+            public SiteRequest(Uri url) { this.url = url; }
+            public override Uri Url => url;
+            public override string AppRelativeCurrentExecutionFilePath => "~" + url.AbsolutePath;
+            public override string PathInfo => "";
+        }
+
+        class SiteResponse : HttpResponseBase
+        {
+            public override int StatusCode { get; set; } = 200;
+            public override bool TrySkipIisCustomErrors { get; set; }
+            public override void Clear() { }
+        }
+
+        class SiteSession : HttpSessionStateBase
+        {
+            readonly Dictionary<string, object> items = new Dictionary<string, object>();
+            public override object this[string name]
+            {
+                get { return items.TryGetValue(name, out var value) ? value : null; }
+                set { items[name] = value; }
+            }
+        }
+
+        readonly HttpRequestBase request;
+        readonly HttpResponseBase response = new SiteResponse();
+        readonly HttpSessionStateBase session = new SiteSession();
+
+        public SiteContext(string url = "http://127.0.0.1:8080/") { request = new SiteRequest(new Uri(url)); }
+        public override HttpRequestBase Request => request;
+        public override HttpResponseBase Response => response;
+        public override HttpSessionStateBase Session => session;
+        public override bool IsCustomErrorEnabled => true;
+    }
+
     public static class TestSite
     {
         /// <summary>Encrypts a token under the key pair named by its prefix ("MIDETEC", "MIDETEC_Dmd", ...).</summary>
@@ -56,13 +100,9 @@ namespace IframeMidetec.Tests
             settings["isDev"] = dev ? "1" : "0";
         }
 
-        /// <summary>Gives the controller what MVC gives it: a request, a response and a working session.</summary>
         public static T Run<T>(T controller, string url = "http://127.0.0.1:8080/") where T : Controller
         {
-            var context = new HttpContext(new HttpRequest("", url, new Uri(url).Query.TrimStart('?')), new HttpResponse(new StringWriter()));
-            SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer("s", new SessionStateItemCollection(),
-                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
-            controller.ControllerContext = new ControllerContext(new HttpContextWrapper(context), new RouteData(), controller);
+            controller.ControllerContext = new ControllerContext(new SiteContext(url), new RouteData(), controller);
             return controller;
         }
     }
