@@ -111,7 +111,7 @@ namespace IframeMidetec.Controllers
                 dec = IframeMidetec.Models.AES256.DecryptString(QUERY, IframeMidetec.Models.AES256.GetBytesFromString(MIDETEC_Key), IframeMidetec.Models.AES256.GetBytesFromString(MIDETEC_IV));
             }
 
-            if (dec == "falha")
+            if (dec.ToLower() == "falha")
             {
                 return new HttpStatusCodeResult(HttpStatusCode.Forbidden);
             }
