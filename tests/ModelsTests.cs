@@ -8,6 +8,7 @@ using Xunit;
 
 namespace IframeMidetec.Tests
 {
+    [Collection("site")]
     public class ModelsTests
     {
         static byte[] Setting(string key) => AES256.GetBytesFromString(ConfigurationManager.AppSettings[key]);

@@ -8,14 +8,13 @@ using Xunit;
 
 namespace IframeMidetec.Tests
 {
+    [Collection("site")]
     public class StartTests
     {
         [Fact]
         public void RouteConfig_MapsControllerAndActionWithHomeIndexByDefault()
         {
-            // Matched without looking for files on disk: outside a host under Mono that look-up
-            // starts System.Web's runtime, which then hides App.config from the other tests.
-            var routes = new RouteCollection { RouteExistingFiles = true };
+            var routes = new RouteCollection();
             RouteConfig.RegisterRoutes(routes);
 
             var dmd = routes.GetRouteData(new SiteContext("http://127.0.0.1:8080/Iframe/Dmd"));

@@ -19,6 +19,14 @@ namespace IframeMidetec.Tests
 
         public JarvisFixture()
         {
+            // Under Mono, System.Web's first use outside a host (IndexL's HttpUtility.UrlEncode)
+            // puts its own configuration system in place, one without App.config's settings: it
+            // is started here once, and the original put back.
+            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            var original = system.GetValue(null);
+            HttpUtility.UrlEncode(",");
+            system.SetValue(null, original);
+
             var url = new Uri(ConfigurationManager.AppSettings["jarvisUrl"]);
             Server = new JarvisServer(url.Port, ConfigurationManager.AppSettings["jarvisUsr"], ConfigurationManager.AppSettings["jarvisPass"],
                 File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jarvis-test-data.json")));
@@ -91,13 +99,15 @@ namespace IframeMidetec.Tests
             return "{\"User\":{\"Id\":\"U1\",\"ContactId\":\"" + contact + "\",\"FirstName\":\"Ana\"}}";
         }
 
-        /// <summary>Sets isDev for one test; the settings collection is read-only outside this.</summary>
+        /// <summary>
+        /// Sets isDev for one test. Mono builds AppSettings anew from the loaded configuration on
+        /// every read, so the loaded configuration itself is changed.
+        /// </summary>
         public static void IsDev(bool dev)
         {
-            var settings = ConfigurationManager.AppSettings;
-            var readOnly = typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
-            readOnly.SetValue(settings, false);
-            settings["isDev"] = dev ? "1" : "0";
+            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var loaded = (Configuration)system.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+            loaded.AppSettings.Settings["isDev"].Value = dev ? "1" : "0";
         }
 
         public static T Run<T>(T controller, string url = "http://127.0.0.1:8080/") where T : Controller

@@ -362,7 +362,7 @@ namespace IframeMidetec.Controllers
             JarvisSession s = new JarvisSession();
             s.Query = QUERY;
             s.KiV = origemKi;
-            var responder = Jarvis.GetRequest(webserviceAddress + "DMDigital_DesafiosClientes", dict, s.Bearer, false);
+            var responder = Jarvis.GetRequest(webserviceAddress, dict, s.Bearer, false);
             if (responder == "FAIL" || string.IsNullOrEmpty(responder))
             {
                 s = LoadJarvisSessionAsync(true).Result;
