@@ -43,8 +43,7 @@ namespace IframeMidetec.Tests
 
     /// <summary>
     /// What MVC hands a controller: a request, a response and a working session, with custom
-    /// errors on as the site's Web.config sets them. (A System.Web HttpContext made outside a host
-    /// would switch ConfigurationManager to web configuration under Mono, losing App.config.)
+    /// errors on as the site's Web.config sets them.
     /// </summary>
     public class SiteContext : HttpContextBase
     {
