@@ -36,7 +36,7 @@ namespace IframeMidetec.Tests
             Assert.Equal("Ana", data.FirstName);
             Assert.Equal("Recife", data.MailingCity);
             Assert.Equal("|Extra/x|", data.CamposFaltantes);
-            Assert.Equal("falha", MIDETEC.MIDETEC_Decrypt(token, "qWGIqJxL2vIGCMv6RIyDlIxyoQnLvq1j", "BZyPr8wN2wqGBjsk"));
+            Assert.Equal("falha", MIDETEC.MIDETEC_Decrypt(token, ConfigurationManager.AppSettings["MIDETEC_Test_Key"], ConfigurationManager.AppSettings["MIDETEC_Test_IV"]));
         }
 
         [Fact]
