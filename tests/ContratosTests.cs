@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Web.Mvc;
 using IframeMidetec.Controllers;
 using IframeMidetec.Models;
@@ -92,17 +93,40 @@ namespace IframeMidetec.Tests
             Assert.Equal(403, ((HttpStatusCodeResult)IndexL("x" + other)).StatusCode);
         }
 
-        [Fact]
-        public void ContractAccept_SignsTheRecordSoTheDashboardShowsIt()
+        static async Task<int> Accept(string number, int aprovador, string query)
         {
-            var accept = new IframeP4pAccept { ContractNumber = "5003", Aprovador = 1, Aceite = 1 };
+            var controller = TestSite.Run(new ContratosController());
+            await controller.ContractAccept(new IframeP4pAccept { ContractNumber = number, Aprovador = aprovador, Aceite = 1 }, query);
+            return controller.Response.StatusCode;
+        }
 
-            TestSite.Run(new ContratosController()).ContractAccept(accept).Wait();
+        [Fact]
+        public async Task ContractAccept_SignsTheRecordSoTheDashboardShowsIt()
+        {
+            Assert.Equal(200, await Accept("5003", 1, TestSite.Token(TestSite.V2("C2"), "MIDETEC_Contract")));
 
             var signed = ((List<IframeRequisicaoEspaider>)Dashboard("C2").ViewBag.AcceptsList).Single();
             Assert.NotNull(signed.DataAssinatura);
             Assert.Null(signed.DataAssinatura2);
             Assert.Equal(1, signed.Aceite);
+        }
+
+        [Fact]
+        public async Task ContractAccept_RefusesAnyoneButTheRecordsApproverAndReportsARefusedPost()
+        {
+            var c1 = TestSite.Token(TestSite.V2("C1"), "MIDETEC_Contract");
+            Assert.Equal(new[] { 403, 403, 403, 403 }, new[] { await Accept("5001", 1, null), await Accept("5001", 1, "x" + c1), await Accept("5003", 1, c1), await Accept("5001", 2, c1) });
+            Assert.All((List<IframeRequisicaoEspaider>)Dashboard("C1").ViewBag.AcceptsList, a => Assert.Null(a.DataAssinatura ?? a.DataAssinatura2));
+
+            TestSite.IsDev(true);
+            try
+            {
+                await Assert.ThrowsAsync<Exception>(() => Accept("5999", 1, c1));
+            }
+            finally
+            {
+                TestSite.IsDev(false);
+            }
         }
     }
 }

@@ -19,6 +19,8 @@ namespace IframeMidetec.Tests
             var token = AES256.EncryptString("ContactId=C1", Setting("MIDETEC_Contract_Key"), Setting("MIDETEC_Contract_IV"));
 
             Assert.Equal("ContactId=C1", AES256.DecryptString(token, Setting("MIDETEC_Contract_Key"), Setting("MIDETEC_Contract_IV")));
+            var accented = AES256.EncryptString("FirstName=João", Setting("MIDETEC_Contract_Key"), Setting("MIDETEC_Contract_IV"));
+            Assert.Equal("FirstName=João", AES256.DecryptString(accented, Setting("MIDETEC_Contract_Key"), Setting("MIDETEC_Contract_IV")));
             Assert.Equal("FALHA", AES256.DecryptString(token, Setting("MIDETEC_Test_Key"), Setting("MIDETEC_Test_IV")));
             Assert.Equal("FALHA", AES256.DecryptString("not base64!", Setting("MIDETEC_Test_Key"), Setting("MIDETEC_Test_IV")));
         }
@@ -36,6 +38,9 @@ namespace IframeMidetec.Tests
             Assert.Equal("Ana", data.FirstName);
             Assert.Equal("Recife", data.MailingCity);
             Assert.Equal("|Extra/x|", data.CamposFaltantes);
+            // Base64 padding that arrives URL-encoded.
+            Assert.EndsWith("==", token);
+            Assert.Equal(text, MIDETEC.MIDETEC_Decrypt(token.Replace("=", "%3D")));
             Assert.Equal("falha", MIDETEC.MIDETEC_Decrypt(token, ConfigurationManager.AppSettings["MIDETEC_Test_Key"], ConfigurationManager.AppSettings["MIDETEC_Test_IV"]));
         }
 
@@ -93,6 +98,9 @@ namespace IframeMidetec.Tests
             Assert.Equal("PforP20", views[1].Meses[0].ContractType);
             Assert.Equal("SKU1", views[1].Meses[0].ListaTopN.Single().Sku);
             Assert.Equal(50m, views[1].Meses[0].ListaTopN.Single().Percent);
+            var escaped = Row("C", "P4P         ", 1);
+            escaped.Topn = escaped.Topn.Replace("SKU1", "A&mp;amp;B");
+            Assert.Equal("A&B", IframeP4pView.ConvertFromJarvis(new List<IframeP4p> { escaped }).Single().ListaTopN.Single().Sku);
             // A month not yet calculated is shown as partial.
             Assert.Equal("fa fa-cogs", views[1].Meses[0].MesIcone);
             Assert.NotNull(views[1].Meses[0].MesAviso);
@@ -170,8 +178,17 @@ namespace IframeMidetec.Tests
             Assert.Equal(1, layout("PforPCstore"));
             mes.ListaAtingimentos.Add(new IframeP4PAtingimentos { PercentualDe = 120 });
             Assert.Equal(2, layout("PforPCstore"));
+            Assert.Equal(2, layout("PforPCstore "));
             mes.MesVolumeMeta = 0;
             Assert.Equal(1, layout("PforPCstore"));
+        }
+
+        [Fact]
+        public void P4PContratosMes_SplitsTheBarAtTheScoringPoint()
+        {
+            var mes = new P4PContratos.P4PContratosMes { VolumeReal = 110, VolumeMeta = 101, NextTargetPos = 60 };
+
+            Assert.Equal(new[] { 60, 40, 0 }, new[] { mes.RealizadoPercentGrafico, mes.RealizadoPercentGrafico2, mes.PercentGraficoBlank });
         }
 
         [Fact]

@@ -178,7 +178,15 @@ namespace IframeMidetec.Controllers
     urlJarvis,
     contactid);
 
-            List<IframeRequisicaoEspaider> Accepts = new JavaScriptSerializer().Deserialize<List<IframeRequisicaoEspaider>>(AcceptsResult);
+            List<IframeRequisicaoEspaider> Accepts;
+            try
+            {
+                Accepts = new JavaScriptSerializer().Deserialize<List<IframeRequisicaoEspaider>>(AcceptsResult) ?? new List<IframeRequisicaoEspaider>();
+            }
+            catch (Exception)
+            {
+                Accepts = new List<IframeRequisicaoEspaider>();
+            }
 
             foreach (IframeRequisicaoEspaider acc in Accepts)
             {
@@ -308,10 +316,38 @@ namespace IframeMidetec.Controllers
         }
 
         [HttpPost]
-        public async Task<IframeP4pAccept> ContractAccept(IframeP4pAccept accept)
+        public async Task<IframeP4pAccept> ContractAccept(IframeP4pAccept accept, string QUERY)
         {
             string urlJarvis = System.Configuration.ConfigurationManager.AppSettings["jarvisUrl"];
             string bearer = System.Configuration.ConfigurationManager.AppSettings["jarvisBearer"];
+
+            // Only the record's approver, by the token IndexL reads (Contract, then Test keys), signs it outside dev.
+            string dec = IframeMidetec.Models.AES256.DecryptString(QUERY, IframeMidetec.Models.AES256.GetBytesFromString(ConfigurationManager.AppSettings["MIDETEC_Contract_Key"]), IframeMidetec.Models.AES256.GetBytesFromString(ConfigurationManager.AppSettings["MIDETEC_Contract_IV"]));
+            if (dec.ToLower() == "falha")
+            {
+                dec = IframeMidetec.Models.AES256.DecryptString(QUERY, IframeMidetec.Models.AES256.GetBytesFromString(ConfigurationManager.AppSettings["MIDETEC_Test_Key"]), IframeMidetec.Models.AES256.GetBytesFromString(ConfigurationManager.AppSettings["MIDETEC_Test_IV"]));
+            }
+            if (dec.ToLower() == "falha")
+            {
+                Response.StatusCode = (int)HttpStatusCode.Forbidden;
+                return null;
+            }
+            string contactid = IframeMidetec.Models.MIDETEC.ConvertDecrypt(new JavaScriptSerializer().Deserialize<DTEDATA2>(dec)).ContactId;
+            List<IframeRequisicaoEspaider> Accepts;
+            try
+            {
+                Accepts = new JavaScriptSerializer().Deserialize<List<IframeRequisicaoEspaider>>(IframeMidetec.Models.Jarvis.GetP4PAcceptRequest(urlJarvis, contactid)) ?? new List<IframeRequisicaoEspaider>();
+            }
+            catch (Exception)
+            {
+                Accepts = new List<IframeRequisicaoEspaider>();
+            }
+            if (!Accepts.Any(x => x.IDRequisicaoEspaider == Convert.ToInt64(accept.ContractNumber) && ((accept.Aprovador == 1 && x.ContactID == contactid) || (accept.Aprovador == 2 && x.ContactID2 == contactid)))
+                && ConfigurationManager.AppSettings["isDev"] != "1")
+            {
+                Response.StatusCode = (int)HttpStatusCode.Forbidden;
+                return null;
+            }
 
             IframeRequisicaoEspaider obj = new IframeRequisicaoEspaider();
             obj.IDRequisicaoEspaider = Convert.ToInt64(accept.ContractNumber);
@@ -344,7 +380,10 @@ namespace IframeMidetec.Controllers
                 client.DefaultRequestHeaders.Add("Authorization", "Bearer " + bearer);
                 var response = client.PostAsync(url.AbsoluteUri, data);
                 var dados = response.Result.IsSuccessStatusCode;
-
+                if (!dados)
+                {
+                    throw new Exception("Erro de aceite");
+                }
             }
 
             return accept;

@@ -100,7 +100,7 @@ namespace IframeMidetec.Controllers
             if (responder == "FAIL" || string.IsNullOrEmpty(responder))
             {
                 s = LoadJarvisSessionAsync(true).Result;
-                responder = Jarvis.GetRequest(webserviceAddress, dict, QUERY, true);
+                responder = Jarvis.GetRequest(webserviceAddress, dict, s.Bearer, true);
             }
 
             List<DMDigital_DesafiosClientes> jarvisResponse;

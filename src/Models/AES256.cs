@@ -33,7 +33,7 @@ namespace IframeMidetec.Models
 
             ICryptoTransform encryptor = aesAlg.CreateEncryptor();
             CryptoStream cryptoStream = new CryptoStream(mstream, encryptor, CryptoStreamMode.Write);
-            byte[] data = System.Text.Encoding.ASCII.GetBytes(plainText);
+            byte[] data = System.Text.Encoding.UTF8.GetBytes(plainText);
             cryptoStream.Write(data, 0, data.Length);
             cryptoStream.FlushFinalBlock();
 
@@ -68,7 +68,7 @@ namespace IframeMidetec.Models
                 cryptoStream.Write(cypherBytes, 0, cypherBytes.Length);
                 cryptoStream.FlushFinalBlock();
                 byte[] plainBytes = mStream.ToArray();
-                result = System.Text.Encoding.ASCII.GetString(plainBytes, 0, plainBytes.Length);
+                result = System.Text.Encoding.UTF8.GetString(plainBytes, 0, plainBytes.Length);
             }
             catch (Exception)
             {

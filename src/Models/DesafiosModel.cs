@@ -48,6 +48,10 @@ namespace IframeMidetec.Models
         public DateTime? UpdateDate { get; set; }
         public int UserID { get; set; }
 
+        // Made once: a serializer built with a root attribute is not cached by the framework.
+        private static readonly XmlSerializer TiposBonficacaoSerializer = new XmlSerializer(typeof(List<TipoBonficacao>), new XmlRootAttribute("TiposBonficacao"));
+        private static readonly XmlSerializer ProdutosBonificaveisSerializer = new XmlSerializer(typeof(List<ProdutoBonificavel>), new XmlRootAttribute("ProdutosBonificaveis"));
+
         public List<TipoBonficacao> lstAllBonificacao
         {
             get
@@ -60,7 +64,7 @@ namespace IframeMidetec.Models
                 {                    
                     using (var lerInventario = new StringReader(AllTiposBonficacao))
                     {
-                        var xmlSerializer = new XmlSerializer(typeof(List<TipoBonficacao>),new XmlRootAttribute("TiposBonficacao"));
+                        var xmlSerializer = TiposBonficacaoSerializer;
                         return (List<TipoBonficacao>)xmlSerializer.Deserialize(lerInventario);
                     }
                 }
@@ -79,7 +83,7 @@ namespace IframeMidetec.Models
                 {                              
                     using (var lerInventario = new StringReader(AllProdutosBonficaveis))
                     {
-                        var xmlSerializer = new XmlSerializer(typeof(List<ProdutoBonificavel>),new XmlRootAttribute("ProdutosBonificaveis"));
+                        var xmlSerializer = ProdutosBonificaveisSerializer;
                         return (List<ProdutoBonificavel>)xmlSerializer.Deserialize(lerInventario);
                     }
                 }

@@ -19,6 +19,10 @@ namespace IframeMidetec.Models
         /// </summary>
         public const int MaxPercentGrafico = 130;
 
+        // Made once: a serializer built with a root attribute is not cached by the framework.
+        private static readonly XmlSerializer AtingimentosSerializer = new XmlSerializer(typeof(List<IframeP4PAtingimentos>), new XmlRootAttribute("Atingimentos"));
+        private static readonly XmlSerializer TopNSerializer = new XmlSerializer(typeof(List<TopNGraph>), new XmlRootAttribute("TopN"));
+
         public long ContractInfoId { get; set; }
 
         public string ContractType { get; set; }
@@ -205,7 +209,7 @@ namespace IframeMidetec.Models
                     {
                         // The tiers are an XML list under root element "Atingimentos"; malformed
                         // or null text throws here and aborts the whole conversion.
-                        XmlSerializer serializer = new XmlSerializer(typeof(List<IframeP4PAtingimentos>), new XmlRootAttribute("Atingimentos"));
+                        XmlSerializer serializer = AtingimentosSerializer;
                         StringReader rdr = new StringReader(line.Atingimentos);
                         var resultingMessage = (List<IframeP4PAtingimentos>)serializer.Deserialize(rdr);
 
@@ -229,8 +233,8 @@ namespace IframeMidetec.Models
                 // of the contract wins.
                 if (!string.IsNullOrEmpty(line.Topn))
                 {
-                    line.Topn.Replace("&mp;", "&");
-                    XmlSerializer serializer = new XmlSerializer(typeof(List<TopNGraph>), new XmlRootAttribute("TopN"));
+                    line.Topn = line.Topn.Replace("&mp;", "&");
+                    XmlSerializer serializer = TopNSerializer;
                     StringReader rdr = new StringReader(line.Topn);
                     var resultingMessage = (List<TopNGraph>)serializer.Deserialize(rdr);
 
@@ -281,7 +285,7 @@ namespace IframeMidetec.Models
                     }
                     else
                     {
-                        XmlSerializer serializer = new XmlSerializer(typeof(List<IframeP4PAtingimentos>), new XmlRootAttribute("Atingimentos"));
+                        XmlSerializer serializer = AtingimentosSerializer;
                         StringReader rdr = new StringReader(line.Atingimentos);
                         var resultingMessage = (List<IframeP4PAtingimentos>)serializer.Deserialize(rdr);
 
@@ -426,7 +430,7 @@ namespace IframeMidetec.Models
                 }
                 else
                 {
-                    XmlSerializer serializer = new XmlSerializer(typeof(List<IframeP4PAtingimentos>), new XmlRootAttribute("Atingimentos"));
+                    XmlSerializer serializer = AtingimentosSerializer;
                     StringReader rdr = new StringReader(line.Atingimentos);
                     var resultingMessage = (List<IframeP4PAtingimentos>)serializer.Deserialize(rdr);
 
@@ -457,8 +461,7 @@ namespace IframeMidetec.Models
             // 1.
             int ToRetornar = 1;
 
-            // Lowercased but not trimmed, so the trailing padding must match the stored type
-            // exactly.
+            // Lowercased; P4P and PforP20 are compared with their padding, PforPCstore trimmed.
             if (contrato.ContractType.ToLower() == ("P4P         ").ToLower())
             {
                 ToRetornar = 1; //layout de 1 balao
@@ -467,7 +470,7 @@ namespace IframeMidetec.Models
             {
                 ToRetornar = 2; //layout de triangulos
             }
-            else if (contrato.ContractType.ToLower() == ("PforPCstore").ToLower())
+            else if (contrato.ContractType.Trim().ToLower() == ("PforPCstore").ToLower())
             {
                 // No monthly goal means there are no tiers to draw.
                 if (mes.MesVolumeMeta == 0)

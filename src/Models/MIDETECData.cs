@@ -15,6 +15,7 @@ namespace IframeMidetec.Models
             QUERY = QUERY.Replace(" ", "+");
             QUERY = QUERY.Replace("%2B", "+");
             QUERY = QUERY.Replace("%2F", "/");
+            QUERY = QUERY.Replace("%3D", "=");
 
 
             try
@@ -72,7 +73,7 @@ namespace IframeMidetec.Models
 
                 foreach (string dd in parametros)
                 {
-                    string[] ddddd = dd.Split('=');
+                    string[] ddddd = dd.Split(new[] { '=' }, 2);
 
                     if (ddddd[0] == "UserId")
                     {

@@ -224,7 +224,7 @@ namespace IframeMidetec.Models
                     {
                         result = 100;
                     }
-                    else if (NextTargetPos > 0 && result > NextTargetPos)
+                    if (NextTargetPos > 0 && result > NextTargetPos)
                     {
                         result = NextTargetPos;
                     }
