@@ -178,15 +178,7 @@ namespace IframeMidetec.Controllers
     urlJarvis,
     contactid);
 
-            List<IframeRequisicaoEspaider> Accepts;
-            try
-            {
-                Accepts = new JavaScriptSerializer().Deserialize<List<IframeRequisicaoEspaider>>(AcceptsResult) ?? new List<IframeRequisicaoEspaider>();
-            }
-            catch (Exception)
-            {
-                Accepts = new List<IframeRequisicaoEspaider>();
-            }
+            List<IframeRequisicaoEspaider> Accepts = ReadAccepts(AcceptsResult);
 
             foreach (IframeRequisicaoEspaider acc in Accepts)
             {
@@ -333,15 +325,7 @@ namespace IframeMidetec.Controllers
                 return null;
             }
             string contactid = IframeMidetec.Models.MIDETEC.ConvertDecrypt(new JavaScriptSerializer().Deserialize<DTEDATA2>(dec)).ContactId;
-            List<IframeRequisicaoEspaider> Accepts;
-            try
-            {
-                Accepts = new JavaScriptSerializer().Deserialize<List<IframeRequisicaoEspaider>>(IframeMidetec.Models.Jarvis.GetP4PAcceptRequest(urlJarvis, contactid)) ?? new List<IframeRequisicaoEspaider>();
-            }
-            catch (Exception)
-            {
-                Accepts = new List<IframeRequisicaoEspaider>();
-            }
+            List<IframeRequisicaoEspaider> Accepts = ReadAccepts(IframeMidetec.Models.Jarvis.GetP4PAcceptRequest(urlJarvis, contactid));
             if (!Accepts.Any(x => x.IDRequisicaoEspaider == Convert.ToInt64(accept.ContractNumber) && ((accept.Aprovador == 1 && x.ContactID == contactid) || (accept.Aprovador == 2 && x.ContactID2 == contactid)))
                 && ConfigurationManager.AppSettings["isDev"] != "1")
             {
@@ -387,6 +371,21 @@ namespace IframeMidetec.Controllers
             }
 
             return accept;
+        }
+
+        /// <summary>
+        /// The acceptance records of the API's reply; an empty list when the reply is empty or not a list.
+        /// </summary>
+        private static List<IframeRequisicaoEspaider> ReadAccepts(string AcceptsResult)
+        {
+            try
+            {
+                return new JavaScriptSerializer().Deserialize<List<IframeRequisicaoEspaider>>(AcceptsResult) ?? new List<IframeRequisicaoEspaider>();
+            }
+            catch (Exception)
+            {
+                return new List<IframeRequisicaoEspaider>();
+            }
         }
 
         private async Task<JarvisSession> LoadJarvisSessionAsync(bool ForceNew = false)
