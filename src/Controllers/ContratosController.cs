@@ -79,11 +79,8 @@ namespace IframeMidetec.Controllers
             string JarvisBearer = ConfigurationManager.AppSettings["jarvisBearer"];
             initCulture();
 
-            string MIDETEC_Key = "";
-            string MIDETEC_IV = "";
-
-            MIDETEC_Key = ConfigurationManager.AppSettings["MIDETEC_Contract_Key"];
-            MIDETEC_IV = ConfigurationManager.AppSettings["MIDETEC_Contract_IV"];
+            string MIDETEC_Key = ConfigurationManager.AppSettings["MIDETEC_Contract_Key"];
+            string MIDETEC_IV = ConfigurationManager.AppSettings["MIDETEC_Contract_IV"];
 
             TempData["linkResgate"] = ConfigurationManager.AppSettings["midetecResgate"];
             string urlJarvis = ConfigurationManager.AppSettings["jarvisUrl"];
@@ -131,7 +128,7 @@ namespace IframeMidetec.Controllers
             Dictionary<string, string> args = new Dictionary<string, string>();
             if (!string.IsNullOrEmpty(contact) && contact != "x" && isDev == "1")
             {
-                args.Add("ContractContactId", contact.ToString());
+                args.Add("ContractContactId", contact);
             }
             else if (contract > 0 && isDev == "1")
             {
@@ -248,8 +245,7 @@ namespace IframeMidetec.Controllers
             List<IframeP4pResumed> jsonData = new List<IframeP4pResumed>();
             foreach (var contrato in viewContratos)
             {
-                Decimal metaMensal = 0;
-                metaMensal = contrato.Meses.Where(x => x.MesNome == defaultMonth).Select(x => x.MesVolumeMeta).FirstOrDefault();
+                Decimal metaMensal = contrato.Meses.Where(x => x.MesNome == defaultMonth).Select(x => x.MesVolumeMeta).FirstOrDefault();
                 jsonData.Add(new IframeP4pResumed { ContractNumber = contrato.ContractNumber, pontosPacote = contrato.PontosPorPacote, metaMensal = metaMensal });
             }
 
@@ -363,8 +359,7 @@ namespace IframeMidetec.Controllers
 
                 client.DefaultRequestHeaders.Add("Authorization", "Bearer " + bearer);
                 var response = client.PostAsync(url.AbsoluteUri, data);
-                var dados = response.Result.IsSuccessStatusCode;
-                if (!dados)
+                if (!response.Result.IsSuccessStatusCode)
                 {
                     throw new Exception("Erro de aceite");
                 }

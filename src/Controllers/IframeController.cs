@@ -76,8 +76,6 @@ namespace IframeMidetec.Controllers
             }
             var midetec = GenerateDTEdata(q);
 
-            //Developer mode
-            var isDeveloperMode = (isDev == "1");
             Dictionary<string, string> dict = new Dictionary<string, string>();
 
             if (isDev == "1" && sap > 0)
@@ -130,8 +128,6 @@ namespace IframeMidetec.Controllers
             }
             TempData["ddlMesReferencia"] = ddlMesReferencia;
             TempData["ddlAccount"] = accounts;
-
-            List<string> nextContracts = new List<string>();
 
             /**
              * CALENDAR DMD
@@ -329,8 +325,6 @@ namespace IframeMidetec.Controllers
                 return new HttpStatusCodeResult(HttpStatusCode.Forbidden);
             }
 
-            //Developer mode
-            var isDeveloperMode = (isDev == "1");
             DTEDATA.DTEDATA2 midetecV2 = new JavaScriptSerializer().Deserialize<DTEDATA.DTEDATA2>(q);
             MidetecData midetec = MIDETEC.ConvertDecrypt(q);
             if (midetec.ContactId == null)
@@ -353,7 +347,7 @@ namespace IframeMidetec.Controllers
             }
             else if (isDev == "1" && contact != "")
             {
-                dict.Add("ContactId", contact.ToString());
+                dict.Add("ContactId", contact);
             }
             else
             {
@@ -400,8 +394,6 @@ namespace IframeMidetec.Controllers
             }
             TempData["ddlMesReferencia"] = ddlMesReferencia;
             TempData["ddlAccount"] = accounts;
-
-            List<string> nextContracts = new List<string>();
 
             /**
              * CALENDAR DMD
@@ -546,8 +538,7 @@ namespace IframeMidetec.Controllers
                 return new HttpStatusCodeResult(HttpStatusCode.Forbidden);
             }
             var midetec = GenerateDTEdata(q);
-            var isDeveloperMode = HttpContext.Request.Url.Authority.StartsWith("localhost");
-            
+
             JarvisSession s = LoadJarvisSessionAsync().Result;
             Dictionary<string, string> dict = new Dictionary<string, string>();
             dict.Add("DesafioClienteId", desafio.ToString());
@@ -563,8 +554,7 @@ namespace IframeMidetec.Controllers
             item.Adesao = true;
             item.DataAdesaoCliente = DateTime.UtcNow;
             Jarvis.PostRequest(new List<DMDigital_DesafiosClientes> { item }, s);
-            bool retorno = true;
-            return Json(retorno, JsonRequestBehavior.AllowGet);
+            return Json(true, JsonRequestBehavior.AllowGet);
 
         }
 

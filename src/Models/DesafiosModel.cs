@@ -64,8 +64,7 @@ namespace IframeMidetec.Models
                 {                    
                     using (var lerInventario = new StringReader(AllTiposBonficacao))
                     {
-                        var xmlSerializer = TiposBonficacaoSerializer;
-                        return (List<TipoBonficacao>)xmlSerializer.Deserialize(lerInventario);
+                        return (List<TipoBonficacao>)TiposBonficacaoSerializer.Deserialize(lerInventario);
                     }
                 }
             }
@@ -83,8 +82,7 @@ namespace IframeMidetec.Models
                 {                              
                     using (var lerInventario = new StringReader(AllProdutosBonficaveis))
                     {
-                        var xmlSerializer = ProdutosBonificaveisSerializer;
-                        return (List<ProdutoBonificavel>)xmlSerializer.Deserialize(lerInventario);
+                        return (List<ProdutoBonificavel>)ProdutosBonificaveisSerializer.Deserialize(lerInventario);
                     }
                 }
             }

@@ -106,10 +106,9 @@ namespace IframeMidetec.Models
         /// <returns></returns>
         public int GetGraficPosition(int percent)
         {
-            int toRetornar = 0;
             // Scales a percent to a 0..100 chart position rounded to a whole number. Example: 65
             // gives 65/130*100 = 50, 130 gives 100, 156 gives 120 and is then capped.
-            toRetornar = Convert.ToInt32(Math.Round((Convert.ToDecimal(percent) / Convert.ToDecimal(MaxPercentGrafico)) * 100, 0));
+            int toRetornar = Convert.ToInt32(Math.Round((Convert.ToDecimal(percent) / Convert.ToDecimal(MaxPercentGrafico)) * 100, 0));
 
             // Values past MaxPercentGrafico are clamped so the marker stays inside the chart;
             // negative input is not clamped.
@@ -209,9 +208,8 @@ namespace IframeMidetec.Models
                     {
                         // The tiers are an XML list under root element "Atingimentos"; malformed
                         // or null text throws here and aborts the whole conversion.
-                        XmlSerializer serializer = AtingimentosSerializer;
                         StringReader rdr = new StringReader(line.Atingimentos);
-                        var resultingMessage = (List<IframeP4PAtingimentos>)serializer.Deserialize(rdr);
+                        var resultingMessage = (List<IframeP4PAtingimentos>)AtingimentosSerializer.Deserialize(rdr);
 
                         decimal temp = 0;
                         // Stores each tier's step from the previous one. Example: PercentualDe 80,
@@ -234,9 +232,8 @@ namespace IframeMidetec.Models
                 if (!string.IsNullOrEmpty(line.Topn))
                 {
                     line.Topn = line.Topn.Replace("&mp;", "&");
-                    XmlSerializer serializer = TopNSerializer;
                     StringReader rdr = new StringReader(line.Topn);
-                    var resultingMessage = (List<TopNGraph>)serializer.Deserialize(rdr);
+                    var resultingMessage = (List<TopNGraph>)TopNSerializer.Deserialize(rdr);
 
                     objeto.ListaTopN = resultingMessage;
                 }
@@ -285,9 +282,8 @@ namespace IframeMidetec.Models
                     }
                     else
                     {
-                        XmlSerializer serializer = AtingimentosSerializer;
                         StringReader rdr = new StringReader(line.Atingimentos);
-                        var resultingMessage = (List<IframeP4PAtingimentos>)serializer.Deserialize(rdr);
+                        var resultingMessage = (List<IframeP4PAtingimentos>)AtingimentosSerializer.Deserialize(rdr);
 
                         decimal temp = 0;
                         foreach (var item in resultingMessage)
@@ -430,9 +426,8 @@ namespace IframeMidetec.Models
                 }
                 else
                 {
-                    XmlSerializer serializer = AtingimentosSerializer;
                     StringReader rdr = new StringReader(line.Atingimentos);
-                    var resultingMessage = (List<IframeP4PAtingimentos>)serializer.Deserialize(rdr);
+                    var resultingMessage = (List<IframeP4PAtingimentos>)AtingimentosSerializer.Deserialize(rdr);
 
                     decimal temp = 0;
                     foreach (var item in resultingMessage)

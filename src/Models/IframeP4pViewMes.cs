@@ -136,7 +136,7 @@ namespace IframeMidetec.Models
 
                 if (ContractType.Trim().ToLower() == ("P4P").ToLower() || ContractType.Trim().ToLower() == ("PforPCstore").ToLower())
                 {
-                    toRetornar.Add(Convert.ToInt32(this.MesPercentRealizadoGrafico));
+                    toRetornar.Add(this.MesPercentRealizadoGrafico);
                 }
                 else
                 {

@@ -86,7 +86,6 @@ namespace IframeMidetec.Models
                     newInput = newInput.Substring(0, newInput.Length - 1);
                 }
 
-                FormUrlEncodedContent content = new FormUrlEncodedContent(values ?? new Dictionary<string, string>());
                 string webserviceAddressFinal = webserviceAddress + "DMDigital_DesafiosClientes" + newInput;
                 // Setting ServicePointManager.SecurityProtocol is process-wide and affects every
                 // later connection, not only this one.
@@ -99,8 +98,7 @@ namespace IframeMidetec.Models
                 // case the error body is returned for the caller to inspect.
                 if (!response.IsSuccessStatusCode && !isLastTry)
                 {
-                    responseContent = "FAIL";
-                    return responseContent;
+                    return "FAIL";
                 }
                 responseContent = response.Content.ReadAsStringAsync().Result;
             }
@@ -131,7 +129,6 @@ namespace IframeMidetec.Models
                     newInput = newInput.Substring(0, newInput.Length - 1);
                 }
 
-                FormUrlEncodedContent content = new FormUrlEncodedContent(values ?? new Dictionary<string, string>());
                 string webserviceAddressFinal = webserviceAddress + "IframeP4p" + newInput;
                 if (webserviceAddressFinal.ToLower().StartsWith("https"))
                 {
@@ -140,8 +137,7 @@ namespace IframeMidetec.Models
                 HttpResponseMessage response = client.GetAsync(webserviceAddressFinal).Result;
                 if (!response.IsSuccessStatusCode && !isLastTry)
                 {
-                    responseContent = "FAIL";
-                    return responseContent;
+                    return "FAIL";
                 }
                 responseContent = response.Content.ReadAsStringAsync().Result;
             }
@@ -195,7 +191,6 @@ namespace IframeMidetec.Models
                     newInput = newInput.Substring(0, newInput.Length - 1);
                 }
 
-                FormUrlEncodedContent content = new FormUrlEncodedContent(values ?? new Dictionary<string, string>());
                 string webserviceAddressFinal = webserviceAddress + newInput;
                 if (webserviceAddressFinal.ToLower().StartsWith("https"))
                 {
@@ -204,8 +199,7 @@ namespace IframeMidetec.Models
                 HttpResponseMessage response = client.GetAsync(webserviceAddressFinal).Result;
                 if (!response.IsSuccessStatusCode && !isLastTry)
                 {
-                    responseContent = "FAIL";
-                    return responseContent;
+                    return "FAIL";
                 }
                 responseContent = response.Content.ReadAsStringAsync().Result;
             }
@@ -219,24 +213,17 @@ namespace IframeMidetec.Models
         /// </summary>
         public static string PostRequest(List<DMDigital_DesafiosClientes> toEdit = null, JarvisSession session = null)
         {
-            string result = "";
-            HttpClient client = new HttpClient();
-            client.DefaultRequestHeaders.Add("Authorization", "Bearer " + session.Bearer);
             var json = Newtonsoft.Json.JsonConvert.SerializeObject(toEdit);
             string JarvisUrlFinal = ConfigurationManager.AppSettings["jarvisUrl"] + "DMDigital_DesafiosClientes";
             if (JarvisUrlFinal.ToLower().StartsWith("https"))
             {
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
             }
-            
-            // The request is sent through JarvisContext, so the HttpClient and its header above do
-            // not take part in the call.
             using (var httpResponse = (HttpWebResponse)JarvisContext(new Uri(JarvisUrlFinal), session.Bearer, true, json).GetResponse())
             {
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
-                    result = "xxx";
-                    return result;
+                    return "xxx";
                 }
             }
         }
@@ -247,9 +234,6 @@ namespace IframeMidetec.Models
         /// </summary>
         public static string PostAcceptRequest(IframeRequisicaoEspaider toEdit = null, string bearer = "")
         {
-            string result = "";
-            HttpClient client = new HttpClient();
-            client.DefaultRequestHeaders.Add("Authorization", "Bearer " + bearer);
             var json = Newtonsoft.Json.JsonConvert.SerializeObject(toEdit);
             string JarvisUrlFinal = ConfigurationManager.AppSettings["jarvisUrl"] + "IframeRequisicaoEspaider/accept";
             if (JarvisUrlFinal.ToLower().StartsWith("https"))
@@ -260,8 +244,7 @@ namespace IframeMidetec.Models
             {
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
-                    result = "xxx";
-                    return result;
+                    return "xxx";
                 }
             }
         }
