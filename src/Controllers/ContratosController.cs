@@ -263,26 +263,26 @@ namespace IframeMidetec.Controllers
                 }
             }
 
-            List<string> part = new List<string>();
-            foreach (IframeP4pView vouchers in viewContratos)
+            List<string> skus = new List<string>();
+            foreach (IframeP4pView contrato in viewContratos)
             {
-                foreach (IframeP4pViewMes meses in vouchers.Meses)
+                foreach (IframeP4pViewMes mes in contrato.Meses)
                 {
-                    foreach (IframeMidetec.Models.TopNGraph topngraph in meses.ListaTopN)
+                    foreach (IframeMidetec.Models.TopNGraph topngraph in mes.ListaTopN)
                     {
-                        if (!part.Contains(topngraph.Sku))
+                        if (!skus.Contains(topngraph.Sku))
                         {
-                            part.Add(topngraph.Sku);
+                            skus.Add(topngraph.Sku);
                         }
                     }
                 }
             }
 
-            string newimage = part.Aggregate("", (current, next) => current + "," + next);
-            newimage = HttpUtility.UrlEncode(newimage);
+            string codes = skus.Aggregate("", (current, next) => current + "," + next);
+            codes = HttpUtility.UrlEncode(codes);
 
             args = new Dictionary<string, string>();
-            args.Add("Code", newimage);
+            args.Add("Code", codes);
 
             string ImagensResult = IframeMidetec.Models.Jarvis.GetRequest2(urlJarvis + "IframeFamiliaTopN",
                 args, jarvisSession, false);

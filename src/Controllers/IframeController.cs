@@ -210,8 +210,8 @@ namespace IframeMidetec.Controllers
             {
                 if (d > 0 && jarvisResponse.FindIndex(x => x.DesafioClienteId == d) >= 0)
                 {
-                    var DesafioClienteId = jarvisResponse.FindIndex(x => x.DesafioClienteId == d);
-                    StartDate = jarvisResponse[DesafioClienteId].MesReferencia;
+                    var indiceDesafio = jarvisResponse.FindIndex(x => x.DesafioClienteId == d);
+                    StartDate = jarvisResponse[indiceDesafio].MesReferencia;
                 }
                 else if (maiorCarenciaComDados != null && _startdt >= DateTime.UtcNow)
                 {
@@ -476,8 +476,8 @@ namespace IframeMidetec.Controllers
             {
                 if (d > 0 && jarvisResponse.FindIndex(x => x.DesafioClienteId == d) >= 0)
                 {
-                    var DesafioClienteId = jarvisResponse.FindIndex(x => x.DesafioClienteId == d);
-                    StartDate = jarvisResponse[DesafioClienteId].MesReferencia;
+                    var indiceDesafio = jarvisResponse.FindIndex(x => x.DesafioClienteId == d);
+                    StartDate = jarvisResponse[indiceDesafio].MesReferencia;
                 }
                 else if (maiorCarenciaComDados != null && _startdt >= DateTime.UtcNow)
                 {
@@ -662,11 +662,11 @@ namespace IframeMidetec.Controllers
                 Session["JarvisSession"] = null;
             }
 
-            JarvisSession JarvisSession = null;
+            JarvisSession jarvisSession = null;
             if (Session["JarvisSession"] != null)
             {
-                JarvisSession = (JarvisSession)Session["JarvisSession"];
-                if (JarvisSession.Expires < DateTime.UtcNow)
+                jarvisSession = (JarvisSession)Session["JarvisSession"];
+                if (jarvisSession.Expires < DateTime.UtcNow)
                 {
                     Session["JarvisSession"] = null;
                 }
@@ -674,11 +674,11 @@ namespace IframeMidetec.Controllers
 
             if (Session["JarvisSession"] == null)
             {
-                JarvisSession = Jarvis.JarvisLoginAsync().Result;
-                Session["JarvisSession"] = JarvisSession;
+                jarvisSession = Jarvis.JarvisLoginAsync().Result;
+                Session["JarvisSession"] = jarvisSession;
             }
 
-            return JarvisSession;
+            return jarvisSession;
         }
     }
 }

@@ -19,9 +19,9 @@ namespace IframeMidetec.Controllers
             var runWebservice = RestService.Call(url_puzzle, "<string>EC1363369</string>", "XML");
 
             // Splitting on commas also cuts any value that itself contains a comma.
-            var separcaoEnpoint = runWebservice.Split(',').ToList();
+            var separacaoEndpoint = runWebservice.Split(',').ToList();
 
-            var status = separcaoEnpoint.Where(x => x.Contains("status")).FirstOrDefault();
+            var status = separacaoEndpoint.Where(x => x.Contains("status")).FirstOrDefault();
 
             if(status != null)
             {
@@ -35,7 +35,7 @@ namespace IframeMidetec.Controllers
                 {
                     // Index 12 assumes the reply splits into at least 13 comma-separated pieces; a
                     // shorter reply throws.
-                    envio = "O pedido [EC1363369] foi atualizado o Status Puzzle para [" + elementoStatus[1].Replace("\"", string.Empty) + "] - Log: " + separcaoEnpoint[12].ToString().Replace("\"","");
+                    envio = "O pedido [EC1363369] foi atualizado o Status Puzzle para [" + elementoStatus[1].Replace("\"", string.Empty) + "] - Log: " + separacaoEndpoint[12].ToString().Replace("\"","");
                 }
                     
             }

@@ -62,9 +62,9 @@ namespace IframeMidetec.Models
                 }
                 else
                 {                    
-                    using (var lerInventario = new StringReader(AllTiposBonficacao))
+                    using (var leitor = new StringReader(AllTiposBonficacao))
                     {
-                        return (List<TipoBonficacao>)TiposBonficacaoSerializer.Deserialize(lerInventario);
+                        return (List<TipoBonficacao>)TiposBonficacaoSerializer.Deserialize(leitor);
                     }
                 }
             }
@@ -80,9 +80,9 @@ namespace IframeMidetec.Models
                 }
                 else
                 {                              
-                    using (var lerInventario = new StringReader(AllProdutosBonficaveis))
+                    using (var leitor = new StringReader(AllProdutosBonficaveis))
                     {
-                        return (List<ProdutoBonificavel>)ProdutosBonificaveisSerializer.Deserialize(lerInventario);
+                        return (List<ProdutoBonificavel>)ProdutosBonificaveisSerializer.Deserialize(leitor);
                     }
                 }
             }

@@ -209,13 +209,13 @@ namespace IframeMidetec.Models
                         // The tiers are an XML list under root element "Atingimentos"; malformed
                         // or null text throws here and aborts the whole conversion.
                         StringReader rdr = new StringReader(line.Atingimentos);
-                        var resultingMessage = (List<IframeP4PAtingimentos>)AtingimentosSerializer.Deserialize(rdr);
+                        var atingimentos = (List<IframeP4PAtingimentos>)AtingimentosSerializer.Deserialize(rdr);
 
                         decimal temp = 0;
                         // Stores each tier's step from the previous one. Example: PercentualDe 80,
                         // 100, 120 gives DiferencaPercentual 80, 20, 20. This assumes tiers arrive
                         // in ascending order.
-                        foreach (var item in resultingMessage)
+                        foreach (var item in atingimentos)
                         {
                             temp = item.PercentualDe - temp;
                             item.DiferencaPercentual = temp;
@@ -223,7 +223,7 @@ namespace IframeMidetec.Models
                             temp = item.PercentualDe;
                         }
 
-                        objeto.ListaAtingimentos = resultingMessage;
+                        objeto.ListaAtingimentos = atingimentos;
                     }
                 }
 
@@ -233,9 +233,9 @@ namespace IframeMidetec.Models
                 {
                     line.Topn = line.Topn.Replace("&mp;", "&");
                     StringReader rdr = new StringReader(line.Topn);
-                    var resultingMessage = (List<TopNGraph>)TopNSerializer.Deserialize(rdr);
+                    var topN = (List<TopNGraph>)TopNSerializer.Deserialize(rdr);
 
-                    objeto.ListaTopN = resultingMessage;
+                    objeto.ListaTopN = topN;
                 }
 
                 // The cogs row reloads the contract fields from itself, overriding the values
@@ -283,10 +283,10 @@ namespace IframeMidetec.Models
                     else
                     {
                         StringReader rdr = new StringReader(line.Atingimentos);
-                        var resultingMessage = (List<IframeP4PAtingimentos>)AtingimentosSerializer.Deserialize(rdr);
+                        var atingimentos = (List<IframeP4PAtingimentos>)AtingimentosSerializer.Deserialize(rdr);
 
                         decimal temp = 0;
-                        foreach (var item in resultingMessage)
+                        foreach (var item in atingimentos)
                         {
                             temp = item.PercentualDe - temp;
                             item.DiferencaPercentual = temp;
@@ -294,7 +294,7 @@ namespace IframeMidetec.Models
                             temp = item.PercentualDe;
                         }
 
-                        objeto.ListaAtingimentos = resultingMessage;
+                        objeto.ListaAtingimentos = atingimentos;
                     }
 
                     // Once set it stays true for the rest of the loop, across all contracts.
@@ -427,10 +427,10 @@ namespace IframeMidetec.Models
                 else
                 {
                     StringReader rdr = new StringReader(line.Atingimentos);
-                    var resultingMessage = (List<IframeP4PAtingimentos>)AtingimentosSerializer.Deserialize(rdr);
+                    var atingimentos = (List<IframeP4PAtingimentos>)AtingimentosSerializer.Deserialize(rdr);
 
                     decimal temp = 0;
-                    foreach (var item in resultingMessage)
+                    foreach (var item in atingimentos)
                     {
                         temp = item.PercentualDe - temp;
                         item.DiferencaPercentual = temp;
@@ -438,7 +438,7 @@ namespace IframeMidetec.Models
                         temp = item.PercentualDe;
                     }
 
-                    objeto.ListaAtingimentos = resultingMessage;
+                    objeto.ListaAtingimentos = atingimentos;
                 }
             }
 

@@ -21,7 +21,7 @@ namespace IframeMidetec.Models
             try
             {
                 byte[] decrypted = null;
-                byte[] textqa = Convert.FromBase64String(QUERY);
+                byte[] encrypted = Convert.FromBase64String(QUERY);
                 string _key = key;
                 string _iv = iv;
 
@@ -44,7 +44,7 @@ namespace IframeMidetec.Models
                         using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, rdDecrypt.CreateDecryptor(),
                                                                          CryptoStreamMode.Write))
                         {
-                            csDecrypt.Write(textqa, 0, textqa.Length);
+                            csDecrypt.Write(encrypted, 0, encrypted.Length);
                             csDecrypt.Close();
                         }
 
@@ -71,79 +71,79 @@ namespace IframeMidetec.Models
             try
             {
 
-                foreach (string dd in parametros)
+                foreach (string parametro in parametros)
                 {
-                    string[] ddddd = dd.Split(new[] { '=' }, 2);
+                    string[] chaveValor = parametro.Split(new[] { '=' }, 2);
 
-                    if (ddddd[0] == "UserId")
+                    if (chaveValor[0] == "UserId")
                     {
-                        retorno.UserId = ddddd[1];
+                        retorno.UserId = chaveValor[1];
                     }
-                    else if (ddddd[0] == "ContactId")
+                    else if (chaveValor[0] == "ContactId")
                     {
-                        retorno.ContactId = ddddd[1];
+                        retorno.ContactId = chaveValor[1];
                     }
-                    else if (ddddd[0] == "FirstName")
+                    else if (chaveValor[0] == "FirstName")
                     {
-                        retorno.FirstName = ddddd[1];
+                        retorno.FirstName = chaveValor[1];
                     }
-                    else if (ddddd[0] == "LastName")
+                    else if (chaveValor[0] == "LastName")
                     {
-                        retorno.LastName = ddddd[1];
+                        retorno.LastName = chaveValor[1];
                     }
-                    else if (ddddd[0] == "Role")
+                    else if (chaveValor[0] == "Role")
                     {
-                        retorno.Role = ddddd[1];
+                        retorno.Role = chaveValor[1];
                     }
-                    else if (ddddd[0] == "Email")
+                    else if (chaveValor[0] == "Email")
                     {
-                        retorno.Email = ddddd[1];
+                        retorno.Email = chaveValor[1];
                     }
-                    else if (ddddd[0] == "Language")
+                    else if (chaveValor[0] == "Language")
                     {
-                        retorno.Language = ddddd[1];
+                        retorno.Language = chaveValor[1];
                     }
-                    else if (ddddd[0] == "SessionId")
+                    else if (chaveValor[0] == "SessionId")
                     {
-                        retorno.SessionId = ddddd[1];
+                        retorno.SessionId = chaveValor[1];
                     }
-                    else if (ddddd[0] == "TouchpointIDs")
+                    else if (chaveValor[0] == "TouchpointIDs")
                     {
-                        retorno.TouchpointIDs = ddddd[1];
+                        retorno.TouchpointIDs = chaveValor[1];
                     }
-                    else if (ddddd[0] == "TradeProgram")
+                    else if (chaveValor[0] == "TradeProgram")
                     {
-                        retorno.TradeProgram = ddddd[1];
+                        retorno.TradeProgram = chaveValor[1];
                     }
-                    else if (ddddd[0] == "ReasonType")
+                    else if (chaveValor[0] == "ReasonType")
                     {
-                        retorno.ReasonType = ddddd[1];
+                        retorno.ReasonType = chaveValor[1];
                     }
-                    else if (ddddd[0] == "AwardPoints")
+                    else if (chaveValor[0] == "AwardPoints")
                     {
-                        retorno.AwardPoints = ddddd[1];
+                        retorno.AwardPoints = chaveValor[1];
                     }
-                    else if (ddddd[0] == "ReasonDescription")
+                    else if (chaveValor[0] == "ReasonDescription")
                     {
-                        retorno.ReasonDescription = ddddd[1];
+                        retorno.ReasonDescription = chaveValor[1];
                     }
-                    else if (ddddd[0] == "MailingCity")
+                    else if (chaveValor[0] == "MailingCity")
                     {
-                        retorno.MailingCity = ddddd[1];
+                        retorno.MailingCity = chaveValor[1];
                     }
-                    else if (ddddd[0] == "MobilePhone")
+                    else if (chaveValor[0] == "MobilePhone")
                     {
-                        retorno.MobilePhone = ddddd[1];
+                        retorno.MobilePhone = chaveValor[1];
                     }
-                    else if (ddddd[0] == "Origin")
+                    else if (chaveValor[0] == "Origin")
                     {
-                        retorno.Origin = ddddd[1];
+                        retorno.Origin = chaveValor[1];
                     }
                     else
                     {
                         try
                         {
-                            retorno.CamposFaltantes = retorno.CamposFaltantes + "|" + ddddd[0] + "/" + ddddd[1] + "|";
+                            retorno.CamposFaltantes = retorno.CamposFaltantes + "|" + chaveValor[0] + "/" + chaveValor[1] + "|";
                         }
                         catch (Exception)
                         {

@@ -13,11 +13,11 @@ namespace IframeMidetec.Models
         /// Posts the body and returns the response text. Network and HTTP errors throw out of this
         /// method, so "-1" is returned only if no exception occurs.
         /// </summary>
-        public static String Call(String webAddr, String strNJsonXML, String typeContent = "XML")
+        public static String Call(String webAddr, String body, String typeContent = "XML")
         {
             // These ServicePointManager settings are process-wide and are reapplied on every call,
             // so they affect every other request in the AppDomain.
-            ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
+            ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptValidCertificates);
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             string result = "-1";
@@ -41,7 +41,7 @@ namespace IframeMidetec.Models
 
             using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
             {
-                streamWriter.Write(strNJsonXML); 	// Enviando XML
+                streamWriter.Write(body); 	// Enviando XML
                 streamWriter.Flush();
             }
 
@@ -53,7 +53,7 @@ namespace IframeMidetec.Models
             return result;
         }
 
-        public static bool AcceptAllCertifications(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        public static bool AcceptValidCertificates(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             // Accepts the certificate only when there are no policy errors.
             return sslPolicyErrors == SslPolicyErrors.None;
