@@ -310,12 +310,8 @@ namespace IframeMidetec.Controllers
             string bearer = System.Configuration.ConfigurationManager.AppSettings["jarvisBearer"];
 
             // Only the record's approver, by the token IndexL reads (Contract, then Test keys), signs it outside dev.
-            string dec = IframeMidetec.Models.AES256.DecryptString(QUERY, IframeMidetec.Models.AES256.GetBytesFromString(ConfigurationManager.AppSettings["MIDETEC_Contract_Key"]), IframeMidetec.Models.AES256.GetBytesFromString(ConfigurationManager.AppSettings["MIDETEC_Contract_IV"]));
-            if (dec.ToLower() == "falha")
-            {
-                dec = IframeMidetec.Models.AES256.DecryptString(QUERY, IframeMidetec.Models.AES256.GetBytesFromString(ConfigurationManager.AppSettings["MIDETEC_Test_Key"]), IframeMidetec.Models.AES256.GetBytesFromString(ConfigurationManager.AppSettings["MIDETEC_Test_IV"]));
-            }
-            if (dec.ToLower() == "falha")
+            string dec = IframeMidetec.Models.MIDETEC.DecryptWithFirstKey(QUERY, "MIDETEC_Contract", "MIDETEC_Test");
+            if (dec == null)
             {
                 Response.StatusCode = (int)HttpStatusCode.Forbidden;
                 return null;

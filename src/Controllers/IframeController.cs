@@ -606,25 +606,8 @@ namespace IframeMidetec.Controllers
 
         private MidetecData DecryptDmdMidetecData(string query)
         {
-            string[][] keySources =
-            {
-                new[] { "MIDETEC_Dmd_Key", "MIDETEC_Dmd_IV" },
-                new[] { "MIDETEC_Contract_Key", "MIDETEC_Contract_IV" },
-                new[] { "MIDETEC_Test_Key", "MIDETEC_Test_IV" },
-                new[] { "MIDETEC_Key", "MIDETEC_IV" }
-            };
-            string q = "";
-            foreach (var k in keySources)
-            {
-                q = AES256.DecryptString(query,
-                AES256.GetBytesFromString(ConfigurationManager.AppSettings[k[0]]),
-                AES256.GetBytesFromString(ConfigurationManager.AppSettings[k[1]]));
-                if (!string.IsNullOrEmpty(q) && q.ToLower() != "falha")
-                {
-                    break;
-                }
-            }
-            if (string.IsNullOrEmpty(q) || q.ToLower() == "falha")
+            string q = MIDETEC.DecryptWithFirstKey(query, "MIDETEC_Dmd", "MIDETEC_Contract", "MIDETEC_Test", "MIDETEC");
+            if (q == null)
             {
                 return null;
             }

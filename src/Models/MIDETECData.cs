@@ -63,6 +63,25 @@ namespace IframeMidetec.Models
             return result;
         }
 
+        /// <summary>
+        /// The token's text under the first of the named key pairs ("MIDETEC_Dmd" for the settings
+        /// MIDETEC_Dmd_Key and MIDETEC_Dmd_IV, ...) that opens it; null when none does.
+        /// </summary>
+        public static string DecryptWithFirstKey(string query, params string[] keyPairs)
+        {
+            foreach (var pair in keyPairs)
+            {
+                string q = AES256.DecryptString(query,
+                AES256.GetBytesFromString(ConfigurationManager.AppSettings[pair + "_Key"]),
+                AES256.GetBytesFromString(ConfigurationManager.AppSettings[pair + "_IV"]));
+                if (!string.IsNullOrEmpty(q) && q.ToLower() != "falha")
+                {
+                    return q;
+                }
+            }
+            return null;
+        }
+
         public static MidetecData ConvertDecrypt(string queryresolvida)
         {
             string[] parametros = queryresolvida.Split('&');
